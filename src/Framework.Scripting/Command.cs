@@ -1,4 +1,4 @@
-using Microsoft.Scripting.Utils;
+using System;
 
 namespace Sollano.Framework.Scripting
 {

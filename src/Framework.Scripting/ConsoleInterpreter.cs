@@ -116,7 +116,7 @@ namespace Sollano.Framework.Scripting
                             foreach (object o in objects)
                             {
                                 CommandAttribute _atr = (CommandAttribute)o;
-                                Command _cmd = new Command(_atr.Name, _atr.Module, _atr.Parameters, _atr.Description, _atr.Help, (Microsoft.Scripting.Utils.Func<string[], string>)Delegate.CreateDelegate(typeof(Microsoft.Scripting.Utils.Func<string[], string>), method));
+                                Command _cmd = new Command(_atr.Name, _atr.Module, _atr.Parameters, _atr.Description, _atr.Help, (Func<string[], string>)Delegate.CreateDelegate(typeof(Func<string[], string>), method));
                                 RegisterCommand(_cmd.Name, _cmd);
                             }
                         }

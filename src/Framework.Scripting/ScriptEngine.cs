@@ -56,8 +56,8 @@ namespace Sollano.Framework.Scripting
             {
                 ScriptRuntimeSetup runtimeSetup = new ScriptRuntimeSetup();
                 runtimeSetup.LanguageSetups.Add(new LanguageSetup(
-                    "IronPython.Runtime.PythonContext, IronPython, Version=2.6.10920.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35",
-                    "IronPython 2.6.10920",
+                    "IronPython.Runtime.PythonContext, IronPython, Version=3.4.2.0, Culture=neutral, PublicKeyToken=7f709c5b713576e1",
+                    "IronPython 3.4.2",
                     "IronPython;Python;py".Split(';'),
                     ".py".Split(';')
                 ));
@@ -309,12 +309,12 @@ namespace Sollano.Framework.Scripting
 
         public object Create(object obj, params object[] parameters)
         {
-            return _runtime.Operations.Create(new ObjectHandle(obj), parameters);
+            return _runtime.Operations.CreateInstance(new ObjectHandle(obj), parameters);
         }
 
         public object OpCall(object obj, params object[] parameters)
         {
-            return _runtime.Operations.Call(obj, parameters);
+            return _runtime.Operations.Invoke(obj, parameters);
         }
 
         #endregion
