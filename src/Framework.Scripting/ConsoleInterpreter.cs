@@ -38,7 +38,7 @@ namespace Sollano.Framework.Scripting
             _console = console;
             ScriptEngine.Instance.SetVariable("Console", _console);
             ScriptEngine.Instance.SetVariable("ScriptEngine", ScriptEngine.Instance);
-            ScriptEngine.Instance.ExecuteFile(@"resources\scripts\console.py");
+            ScriptEngine.Instance.ExecuteFile(@"resources/scripts/console.py");
             _console.Prompt(Prompt, Execute);
         }
 
@@ -177,7 +177,8 @@ namespace Sollano.Framework.Scripting
         {
             try
             {
-                ExecuteCommand(input);
+                _console.WriteLine(ExecuteCommand(input));
+                _console.Prompt(Prompt, Execute);
             }
             catch (CommandNotFoundException)
             {
