@@ -250,6 +250,12 @@ namespace Sollano.Framework.Scripting
             ILGenerator methodIL = methodBuilder.GetILGenerator();
             methodIL.Emit(OpCodes.Ldarg_0);
             methodIL.Emit(OpCodes.Ldfld, fieldBuilder);
+
+            for (short i = 1; i <= parameterTypes.Count; i++)
+            {
+                methodIL.Emit(OpCodes.Ldarg, i);
+            }
+
             methodIL.Emit(OpCodes.Callvirt, methodInfo);
             methodIL.Emit(OpCodes.Ret);
         }

@@ -25,6 +25,20 @@ namespace Sollano.Framework.Scripting.Tests
         public static int Hidden() { return 1; }
     }
 
+    [ContainsScriptMethods]
+    public class Counter
+    {
+        private int _count;
+
+        [ScriptMethod]
+        public int Next() { return ++_count; }
+
+        [ScriptMethod]
+        public int AddTo(int k) { _count += k; return _count; }
+
+        public void Reset() { _count = 0; }
+    }
+
     public class ScriptEngineTests
     {
         private readonly ScriptEngine _engine = ScriptEngine.Instance;
@@ -122,6 +136,19 @@ namespace Sollano.Framework.Scripting.Tests
             Assert.False(_engine.GetVariable<bool>("has_join"));
             Assert.False(_engine.GetVariable<bool>("has_hidden"));
             Assert.ThrowsAny<Exception>(() => _engine.Execute("Sum(1, 2, 3)"));
+        }
+
+        [Fact]
+        public void ScriptsSeeOnlyTheScriptMethodsOfAnInstance()
+        {
+            // CreateScriptProxyTypes defines the assembly ScriptProxies: once a process.
+            _engine.CreateScriptProxyTypes(new[] { typeof(Counter).Assembly });
+            _engine.SetVariable("counter", new Counter());
+            _engine.Execute("first = counter.Next()\nadded = counter.AddTo(10)");
+
+            Assert.Equal(1, _engine.GetVariable<int>("first"));
+            Assert.Equal(11, _engine.GetVariable<int>("added"));
+            Assert.Throws<MissingMemberException>(() => _engine.Execute("counter.Reset()"));
         }
     }
 }
