@@ -79,16 +79,16 @@ namespace Sollano.Framework.Scripting
 
         private string[] Tokenize(string source)
         {
-            List<string> _tokens = new List<string>();
+            List<string> tokens = new List<string>();
       
             MatchCollection ms = regex.Matches(source);
 
             foreach (Match m in ms)
             {
-                _tokens.Add(m.Value.Replace("\"", ""));
+                tokens.Add(m.Value.Replace("\"", ""));
             }
 
-            return _tokens.ToArray();
+            return tokens.ToArray();
         }
 
         public void RegisterCommand(string name, Command command)
@@ -101,9 +101,9 @@ namespace Sollano.Framework.Scripting
             ImportCommands(AppDomain.CurrentDomain.GetAssemblies());
         }
 
-        public void ImportCommands(IEnumerable<Assembly> asseblies)
+        public void ImportCommands(IEnumerable<Assembly> assemblies)
         {
-            foreach (Assembly assembly in asseblies)
+            foreach (Assembly assembly in assemblies)
             {
                 foreach (Type type in assembly.GetTypes())
                 {
@@ -115,9 +115,9 @@ namespace Sollano.Framework.Scripting
 
                             foreach (object o in objects)
                             {
-                                CommandAttribute _atr = (CommandAttribute)o;
-                                Command _cmd = new Command(_atr.Name, _atr.Module, _atr.Parameters, _atr.Description, _atr.Help, (Func<string[], string>)Delegate.CreateDelegate(typeof(Func<string[], string>), method));
-                                RegisterCommand(_cmd.Name, _cmd);
+                                CommandAttribute attribute = (CommandAttribute)o;
+                                Command command = new Command(attribute.Name, attribute.Module, attribute.Parameters, attribute.Description, attribute.Help, (Func<string[], string>)Delegate.CreateDelegate(typeof(Func<string[], string>), method));
+                                RegisterCommand(command.Name, command);
                             }
                         }
                     }

@@ -115,21 +115,21 @@ namespace Sollano.Framework.Scripting
                 }
             }
 
-            ScriptSource _source = _engine.CreateScriptSourceFromString(code.ToString(), SourceCodeKind.Statements);
-            CompiledCode _compiled = _source.Compile();
-            _compiled.Execute(_scope);
+            ScriptSource source = _engine.CreateScriptSourceFromString(code.ToString(), SourceCodeKind.Statements);
+            CompiledCode compiled = source.Compile();
+            compiled.Execute(_scope);
         }
 
         private void AppendGlueMethod(StringBuilder builder, MethodInfo method, ScriptMethodAttribute attribute)
         {
-            Type _declaringType = method.DeclaringType;
+            Type declaringType = method.DeclaringType;
             builder.Append("def ");
             builder.Append(attribute != null && !String.IsNullOrEmpty(attribute.Name) ? attribute.Name : method.Name);
             ParameterInfo[] parameters = method.GetParameters();
             GenerateParameterString(builder, parameters, attribute);
             builder.AppendLine(":");
             builder.Append("\t");
-            builder.AppendFormat("from {0} import {1}{2}", _declaringType.Namespace, _declaringType.Name, Environment.NewLine);
+            builder.AppendFormat("from {0} import {1}{2}", declaringType.Namespace, declaringType.Name, Environment.NewLine);
             builder.Append("\t");
 
             if (method.ReturnType != typeof(void))
@@ -137,7 +137,7 @@ namespace Sollano.Framework.Scripting
                 builder.Append("return ");
             }
 
-            builder.Append(_declaringType.Name);
+            builder.Append(declaringType.Name);
             builder.Append('.');
             builder.Append(method.Name);
             GenerateParameterString(builder, parameters, attribute);
@@ -272,8 +272,8 @@ namespace Sollano.Framework.Scripting
 
         public object Execute(string code)
         {
-            ScriptSource _source = _engine.CreateScriptSourceFromString(code, SourceCodeKind.Statements);
-            return _source.Execute(_scope);
+            ScriptSource source = _engine.CreateScriptSourceFromString(code, SourceCodeKind.Statements);
+            return source.Execute(_scope);
         }
 
         public void ExecuteFile(string path)
