@@ -80,10 +80,8 @@ namespace Sollano.Framework.Scripting
         private string[] Tokenize(string source)
         {
             List<string> tokens = new List<string>();
-      
-            MatchCollection ms = regex.Matches(source);
 
-            foreach (Match m in ms)
+            foreach (Match m in regex.Matches(source))
             {
                 tokens.Add(m.Value.Replace("\"", ""));
             }
@@ -146,7 +144,7 @@ namespace Sollano.Framework.Scripting
         {
             try
             {
-                if (code != "" && (code[code.Length-1].ToString() == ":" || multi != ""))
+                if (code != "" && (code[code.Length - 1] == ':' || multi != ""))
                 {
                     multi += code + "\n";
                     _console.Prompt(PromptCont, Execute);
